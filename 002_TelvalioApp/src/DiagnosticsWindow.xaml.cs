@@ -81,7 +81,7 @@ namespace Telvalio.App
                     // An exception here becomes a single Fail check, so Render always runs and the
                     // window never stays on the "running" text.
                     report = await HealthDiagnosticsCollector.BuildAsync(
-                        _tunnel, _vm, _apiBaseUrl, _logger, probeHandshake: true);
+                        _tunnel, _vm, _apiBaseUrl, _logger, checkApi: true);
                 }
                 catch (Exception ex)
                 {
@@ -145,7 +145,7 @@ namespace Telvalio.App
             foreach (DiagnosticCheck c in report.Checks)
             {
                 if (c.Severity == DiagnosticSeverity.Fail) problems.Add(c);
-                else if (c.Severity == DiagnosticSeverity.Warn) warnings.Add(c);
+                else if (c.Severity == DiagnosticSeverity.Warning) warnings.Add(c);
                 else rest.Add(c);
             }
             problems.AddRange(warnings);
@@ -172,7 +172,7 @@ namespace Telvalio.App
         private static string GlyphFor(DiagnosticSeverity s) => s switch
         {
             DiagnosticSeverity.Ok => "✓",
-            DiagnosticSeverity.Warn => "!",
+            DiagnosticSeverity.Warning => "!",
             DiagnosticSeverity.Fail => "✕",
             _ => "i"
         };
@@ -184,7 +184,7 @@ namespace Telvalio.App
         private Brush BadgeBrushFor(DiagnosticSeverity s) => s switch
         {
             DiagnosticSeverity.Ok => (Brush)FindResource("AccentGreenBrush"),
-            DiagnosticSeverity.Warn => new SolidColorBrush(Color.FromRgb(245, 158, 11)),
+            DiagnosticSeverity.Warning => new SolidColorBrush(Color.FromRgb(245, 158, 11)),
             DiagnosticSeverity.Fail => (Brush)FindResource("DangerBrush"),
             _ => (Brush)FindResource("MutedBrush")
         };
@@ -192,7 +192,7 @@ namespace Telvalio.App
         private static string SummaryGlyphFor(DiagnosticSeverity s) => s switch
         {
             DiagnosticSeverity.Ok => "✓",
-            DiagnosticSeverity.Warn => "!",
+            DiagnosticSeverity.Warning => "!",
             DiagnosticSeverity.Fail => "✕",
             _ => "i"
         };
@@ -200,7 +200,7 @@ namespace Telvalio.App
         private string SummaryTextFor(HealthReport report)
         {
             if (report.Overall == DiagnosticSeverity.Ok) return _loc.Get("diagnostics_summary_ok");
-            if (report.Overall == DiagnosticSeverity.Warn)
+            if (report.Overall == DiagnosticSeverity.Warning)
                 return string.Format(_loc.Get("diagnostics_summary_warn"), report.WarningCount);
             // The fail format takes {0} as the fail count and {1} as the warning count; the warn
             // format takes only {0}.
@@ -215,7 +215,7 @@ namespace Telvalio.App
             Color c = s switch
             {
                 DiagnosticSeverity.Ok => Color.FromArgb(0x33, 0x34, 0xD3, 0x99),
-                DiagnosticSeverity.Warn => Color.FromArgb(0x33, 0xF5, 0x9E, 0x0B),
+                DiagnosticSeverity.Warning => Color.FromArgb(0x33, 0xF5, 0x9E, 0x0B),
                 DiagnosticSeverity.Fail => Color.FromArgb(0x33, 0xEF, 0x44, 0x44),
                 _ => Color.FromArgb(0x22, 0x5E, 0xEA, 0xD4)
             };

@@ -96,8 +96,8 @@ public partial class MainWindow : Window
 
     private Brush ColorBrush(VpnStatusColor color) => color switch
     {
-        VpnStatusColor.Green => (Brush)FindResource("AccentGreenBrush"),
-        VpnStatusColor.Red   => (Brush)FindResource("DangerBrush"),
+        VpnStatusColor.Success => (Brush)FindResource("AccentGreenBrush"),
+        VpnStatusColor.Danger  => (Brush)FindResource("DangerBrush"),
         _                    => (Brush)FindResource("MutedBrush")
     };
 

@@ -170,9 +170,8 @@ namespace Telvalio.Core.Vpn
             // The stored protocol strings are what MatchesOptionAndProtocol later compares with
             // ApiValue. No expiry is stored.
             _configStore.Save(
-                normalizedProtocol: normalizedProtocol,
+                protocol: normalizedProtocol,
                 payload: rendered,
-                expiresAt: null,
                 optionId: option.ApiId);
 
             return new VpnTunnelConfig(option.Protocol, option.ApiId, rendered);

@@ -20,6 +20,15 @@ namespace Telvalio.Core.Vpn
         TunnelDeviceBroken,
         Cancelled,
         Internal,
+        ComponentMissing,
+        Configuration,
+        Permissions,
+        DriverOrService,
+        Network,
+        Server,
+        Authentication,
+        PlanInactive,
+        Unknown,
     }
 
     /// <summary>Diagnostica non sensibile per il log e la UI; nessun secret, path utente o exception grezza.</summary>

@@ -64,3 +64,57 @@ public sealed class BootstrapUser
     [JsonPropertyName("role")]
     public string Role { get; set; } = "";
 }
+
+public sealed class BootstrapEntitlement
+{
+    [JsonPropertyName("planName")]
+    public string? PlanName { get; set; }
+
+    /// <summary>
+    /// True for plans with a data package; only then are the byte counters meaningful.
+    /// </summary>
+    [JsonPropertyName("hasPackage")]
+    public bool HasPackage { get; set; }
+
+    [JsonPropertyName("usedBytes")]
+    public long UsedBytes { get; set; }
+
+    [JsonPropertyName("packageBytes")]
+    public long? PackageBytes { get; set; }
+
+    [JsonPropertyName("remainingBytes")]
+    public long RemainingBytes { get; set; }
+
+    [JsonPropertyName("percentUsed")]
+    public double PercentUsed { get; set; }
+
+    [JsonPropertyName("daysRemaining")]
+    public int? DaysRemaining { get; set; }
+}
+
+public sealed class BootstrapAccess
+{
+    [JsonPropertyName("canUseVpn")]
+    public bool CanUseVpn { get; set; }
+
+    /// <summary>A code such as NO_PLAN or QUOTA_EXHAUSTED; null while access is allowed.</summary>
+    [JsonPropertyName("blockedReason")]
+    public string? BlockedReason { get; set; }
+}
+
+/// <summary>Links the account screens open in the browser.</summary>
+public sealed class BootstrapActions
+{
+    [JsonPropertyName("rechargeUrl")]
+    public string? RechargeUrl { get; set; }
+
+    [JsonPropertyName("dashboardUrl")]
+    public string? DashboardUrl { get; set; }
+
+    [JsonPropertyName("purchaseUrl")]
+    public string? PurchaseUrl { get; set; }
+}
+
+public sealed class BootstrapVpn
+{
+}
