@@ -1,4 +1,5 @@
 using Telvalio.Core.Api;
+using Telvalio.Core.Vpn;
 
 namespace Telvalio.App.Localization;
 
@@ -9,14 +10,9 @@ public sealed class LocalizedErrorMessages : IErrorMessageProvider
 
     public string NetworkError() => Strings.Get("error_network_generic");
 
-    public string ForHttpStatus(int status) => Strings.Get(status switch
-    {
-        401 or 403 => "error_session_expired",
-        404 => "error_service_unavailable",
-        429 => "api_rate_limit",
-        >= 500 => "error_server",
-        _ => "error_generic",
-    });
+    /// <summary>The same key the classifier gives a failure with this status.</summary>
+    public string ForHttpStatus(int status) =>
+        Strings.Get(VpnErrorClassifier.Classify(new ApiException("HTTP_" + status, "", status)).MessageKey);
 
     public string InvalidResponse() => Strings.Get("error_invalid_response");
 
