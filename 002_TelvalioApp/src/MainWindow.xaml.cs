@@ -578,7 +578,7 @@ public partial class MainWindow : Window
                 // Treat anything other than an unambiguous "Connected"
                 // outcome as a failure.
                 _connectionFailed = !_vm.IsConnected
-                    && _vm.TunnelStatus != VpnTunnelStatus.Connected;
+                    || _vm.TunnelStatus != VpnTunnelStatus.Connected;
             }
         });
     }

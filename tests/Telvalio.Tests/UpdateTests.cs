@@ -1,5 +1,7 @@
 using System.Text;
+using Telvalio.App.Platform;
 using Telvalio.Core.Config;
+using Telvalio.Core.Diagnostics;
 using Telvalio.Core.Update;
 using Xunit;
 
@@ -55,6 +57,29 @@ public class UpdateTests
         Assert.Equal(UpdateCheckStatus.Error, Checker.Evaluate(Feed("2.0.0"), Current, "arm64").Status);
         Assert.Equal(UpdateCheckStatus.Error, Checker.Evaluate("{oops", Current, "x64").Status);
         Assert.Equal(UpdateCheckStatus.Error, Checker.Evaluate(Feed("two"), Current, "x64").Status);
+    }
+
+    /// <summary>A feed server that never answers.</summary>
+    private sealed class SilentServer : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            throw new InvalidOperationException();
+        }
+    }
+
+    [Fact]
+    public async Task Client_timeout_fails_the_check_and_the_download_while_a_cancel_still_throws()
+    {
+        var http = new HttpClient(new SilentServer()) { Timeout = TimeSpan.FromMilliseconds(100) };
+        var checker = new UpdateChecker(http, "https://updates.example.com/feed/feed.json");
+        var updates = new AppUpdateService(http, new AppSettings(Fixtures.BaseUrl, "", updateFeedUrl: "feed.json"),
+            NullAppLogger.Instance, Fixtures.TempDir(), "x64");
+
+        Assert.Equal(UpdateCheckStatus.Error, (await checker.CheckAsync(Current, "x64")).Status);
+        Assert.Null(await updates.DownloadAsync(Checker.Evaluate(Feed("9.0.0"), Current, "x64"), null));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => checker.CheckAsync(Current, "x64", new CancellationToken(true)));
     }
 
     [Fact]

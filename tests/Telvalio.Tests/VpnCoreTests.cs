@@ -134,6 +134,10 @@ public class VpnCoreTests
         await h.Manager.ConnectAsync(bootstrap, new RegionSelection.Server("it-wg-1"), VpnProtocol.WireGuard, null, null);
 
         await h.Manager.SwitchAsync(bootstrap, new RegionSelection.Server("de-wg-1"), VpnProtocol.WireGuard, null, null);
+        // No WireGuard server in Japan: refused, and the live tunnel is not taken down.
+        var none = await Assert.ThrowsAsync<ApiException>(() =>
+            h.Manager.SwitchAsync(bootstrap, new RegionSelection.Country("jp"), VpnProtocol.WireGuard, null, null));
+        Assert.Equal("NO_SERVER", none.Code);
         await h.Manager.DisconnectAsync();
         await h.Manager.SwitchAsync(bootstrap, new RegionSelection.Server("it-wg-2"), VpnProtocol.WireGuard, null, null);
 

@@ -99,17 +99,17 @@ namespace Telvalio.Core.Diagnostics
                 yield break;
             }
 
-            yield return ComponentCheck("vpn.speed", "Speed (AmneziaWG)", report.WireGuard);
-            yield return ComponentCheck("vpn.masked", "Masked (OpenVPN)", report.OpenVpn);
+            yield return ComponentCheck("vpn.speed", "Speed (AmneziaWG)", report.WireGuard, report.AppDirectory);
+            yield return ComponentCheck("vpn.masked", "Masked (OpenVPN)", report.OpenVpn, report.AppDirectory);
         }
 
-        static DiagnosticCheck ComponentCheck(string id, string title, VpnComponentStatus s)
+        static DiagnosticCheck ComponentCheck(string id, string title, VpnComponentStatus s, string appDirectory)
         {
             // A found binary is tagged as a system install or a bundled copy according to its
             // path, so the report shows which fallback was used.
             if (s.Found)
             {
-                var src = IsSystemPath(s.ResolvedPath) ? " (da installazione di sistema)" : " (incluso nel pacchetto)";
+                var src = IsSystemPath(s.ResolvedPath, appDirectory) ? " (da installazione di sistema)" : " (incluso nel pacchetto)";
                 return new DiagnosticCheck(id, title, DiagnosticSeverity.Ok,
                     "Userà: " + s.ResolvedFile + src + "\n" + s.ResolvedPath);
             }
@@ -264,12 +264,13 @@ namespace Telvalio.Core.Diagnostics
             }
         }
 
-        static bool IsSystemPath(string path)
+        static bool IsSystemPath(string path, string appDirectory)
         {
             if (string.IsNullOrEmpty(path)) return false;
-            // Matching is case-insensitive and on substrings. For example, "C:\Program
-            // Files\X\y.exe" counts as a system path, while a path under the app's own folder does
-            // not.
+            // A path under the app's own folder is bundled, even when the app is installed under
+            // Program Files. Otherwise matching is case-insensitive and on substrings. For example,
+            // "C:\Program Files\X\y.exe" counts as a system path.
+            if (!string.IsNullOrEmpty(appDirectory) && path.StartsWith(appDirectory, StringComparison.OrdinalIgnoreCase)) return false;
             var p = path.ToLowerInvariant();
             return p.Contains("program files") || p.Contains(@"\windows\") || p.Contains("/program files/");
         }

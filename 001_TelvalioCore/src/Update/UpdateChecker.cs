@@ -57,10 +57,10 @@ namespace Telvalio.Core.Update
                 // already normalized key returns it unchanged.
                 return Evaluate(json, currentVersion, archKey);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                // Cancellation is rethrown before the general catch below, which would otherwise
-                // turn it into a Failed result.
+                // Only the caller's cancellation is rethrown; an HttpClient timeout falls to the
+                // general catch below and becomes a Failed result.
                 throw; // lascia propagare l'annullamento
             }
             catch (Exception ex)

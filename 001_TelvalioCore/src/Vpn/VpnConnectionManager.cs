@@ -130,6 +130,9 @@ namespace Telvalio.Core.Vpn
             // affects the cache.
             if (_tunnel.Status is not (VpnTunnelStatus.Connected or VpnTunnelStatus.Connecting))
                 return;
+            // No server for the new choice: the live tunnel stays up.
+            if (target is null)
+                throw new ApiException("NO_SERVER", "NO_SERVER");
 
             // The old tunnel is taken down before the new one is started.
             await _tunnel.DisconnectAsync(ct).ConfigureAwait(false);

@@ -74,22 +74,28 @@ namespace Telvalio.Core.Vpn
         public IReadOnlyList<MobileCatalogContinentDto> ContinentsWithServers(VpnProtocol protocol)
         {
             // Example: options A and B have one WireGuard server between them, in country A. Only
-            // the continent of country A is returned.
-            var countryIdsWithProto = new HashSet<string>(
-                _options.Where(o => o.Protocol == protocol).Select(o => o.CountryId));
-            var continentIds = new HashSet<string>(
-                _countries.Where(c => countryIdsWithProto.Contains(c.Id)).Select(c => c.ContinentId));
-            return _continents.Where(c => continentIds.Contains(c.Id)).ToList();
+            // the continent of country A is returned. The lock keeps the three lists of one Apply.
+            lock (_gate)
+            {
+                var countryIdsWithProto = new HashSet<string>(
+                    _options.Where(o => o.Protocol == protocol).Select(o => o.CountryId));
+                var continentIds = new HashSet<string>(
+                    _countries.Where(c => countryIdsWithProto.Contains(c.Id)).Select(c => c.ContinentId));
+                return _continents.Where(c => continentIds.Contains(c.Id)).ToList();
+            }
         }
 
         /// <summary>Countries in a continent that have at least one server of the given protocol.</summary>
         public IReadOnlyList<MobileCatalogCountryDto> CountriesInContinent(string continentId, VpnProtocol protocol)
         {
-            var countryIdsWithProto = new HashSet<string>(
-                _options.Where(o => o.Protocol == protocol).Select(o => o.CountryId));
-            return _countries
-                .Where(c => c.ContinentId == continentId && countryIdsWithProto.Contains(c.Id))
-                .ToList();
+            lock (_gate)
+            {
+                var countryIdsWithProto = new HashSet<string>(
+                    _options.Where(o => o.Protocol == protocol).Select(o => o.CountryId));
+                return _countries
+                    .Where(c => c.ContinentId == continentId && countryIdsWithProto.Contains(c.Id))
+                    .ToList();
+            }
         }
 
         /// <summary>Servers in a country filtered by protocol.</summary>

@@ -82,7 +82,7 @@ public sealed class AppUpdateService
             _logger.Info($"Update v{result.AvailableVersion} scaricato e verificato: {target}");
             return target;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _logger.Warn("Download aggiornamento non riuscito: " + ex.Message);
             try { File.Delete(partial); } catch { }
