@@ -3,7 +3,7 @@ using System;
 namespace Telvalio.Core.Vpn
 {
     /// <summary>
-    /// Thrown before tunnel connect when mobile plan rules forbid this VPN (§9).
+    /// Thrown before tunnel connect when mobile plan rules forbid this VPN.
     /// </summary>
     public sealed class VpnAccessBlockedException : Exception
     {

@@ -5,7 +5,7 @@ namespace Telvalio.Core.Vpn
 {
     /// <summary>
     /// Maps any exception thrown by a VPN attempt to a <see cref="VpnErrorInfo"/>. Centralised so every
-    /// failure surfaces with one consistent, structured vocabulary (§9) instead of leaking raw exceptions
+    /// failure surfaces with one consistent, structured vocabulary instead of leaking raw exceptions
     /// or native engine text.
     /// </summary>
     public static class VpnErrorClassifier
