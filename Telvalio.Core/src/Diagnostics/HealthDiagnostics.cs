@@ -18,7 +18,7 @@ namespace Telvalio.Core.Diagnostics
         /// </summary>
         public static HealthReport Build(HealthDiagnosticsInput input)
         {
-            if (input == null) throw new ArgumentNullException("input");
+            if (input == null) throw new ArgumentNullException(nameof(input));
 
             var checks = new List<DiagnosticCheck>();
 
@@ -35,8 +35,7 @@ namespace Telvalio.Core.Diagnostics
             if (api != null) checks.Add(api);
             // Session is always reported, even when logged out, because the plan check below
             // depends on it and would otherwise vanish silently.
-            var sess = BuildSession(input);
-            checks.Add(sess);
+            checks.Add(BuildSession(input));
             var plan = BuildPlan(input);
             if (plan != null) checks.Add(plan);
 
@@ -218,8 +217,8 @@ namespace Telvalio.Core.Diagnostics
                 var c = VpnErrorClassifier.Classify(i.LastError);
                 var meta = DescribeCategory(c.Category);
                 return new DiagnosticCheck("error.last", "Ultimo errore", DiagnosticSeverity.Fail,
-                    meta.Item1 + ": " + i.LastError.GetType().Name + " — " + i.LastError.Message,
-                    meta.Item2);
+                    meta.Title + ": " + i.LastError.GetType().Name + " — " + i.LastError.Message,
+                    meta.Hint);
             }
             return new DiagnosticCheck("error.last", "Ultimo errore", DiagnosticSeverity.Fail,
                 i.LastErrorText,
@@ -227,7 +226,7 @@ namespace Telvalio.Core.Diagnostics
         }
 
         /// <summary>Maps a classified error category to a human title + next step.</summary>
-        public static (string, string) DescribeCategory(VpnErrorCategory category)
+        public static (string Title, string Hint) DescribeCategory(VpnErrorCategory category)
         {
             switch (category)
             {
