@@ -1,4 +1,7 @@
-using System.Linq;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Telvalio.Core.Api;
 using Telvalio.Core.Api.Models;
 using Telvalio.Core.Storage;
@@ -18,31 +21,31 @@ namespace Telvalio.Core.Vpn
         public VpnConnectionManager(ApiClient api, VpnConfigStore configStore,
             VpnServerResolver resolver, IVpnTunnel tunnel)
         {
-            _api = api ?? throw new System.ArgumentNullException(nameof(api));
-            _configStore = configStore ?? throw new System.ArgumentNullException(nameof(configStore));
-            _resolver = resolver ?? throw new System.ArgumentNullException(nameof(resolver));
-            _tunnel = tunnel ?? throw new System.ArgumentNullException(nameof(tunnel));
+            _api = api ?? throw new ArgumentNullException(nameof(api));
+            _configStore = configStore ?? throw new ArgumentNullException(nameof(configStore));
+            _resolver = resolver ?? throw new ArgumentNullException(nameof(resolver));
+            _tunnel = tunnel ?? throw new ArgumentNullException(nameof(tunnel));
         }
 
         public VpnTunnelStatus Status => _tunnel.Status;
 
-        public event System.Action<VpnTunnelStatus>? StatusChanged
+        public event Action<VpnTunnelStatus>? StatusChanged
         {
             add => _tunnel.StatusChanged += value;
             remove => _tunnel.StatusChanged -= value;
         }
 
         /// <summary>Scarica la config per la selezione scelta.</summary>
-        public async System.Threading.Tasks.Task<VpnTunnelConfig> PrepareConfigAsync(
+        public async Task<VpnTunnelConfig> PrepareConfigAsync(
             BootstrapResponse bootstrap,
             RegionSelection selection,
             VpnProtocol protocol,
-            System.Collections.Generic.IReadOnlyDictionary<string, int>? loads,
-            System.Collections.Generic.ISet<string>? available,
-            System.Threading.CancellationToken ct = default)
+            IReadOnlyDictionary<string, int>? loads,
+            ISet<string>? available,
+            CancellationToken ct = default)
         {
             if (bootstrap is null)
-                throw new System.ArgumentNullException(nameof(bootstrap));
+                throw new ArgumentNullException(nameof(bootstrap));
             // The blocked reason serves as both code and message, with "BLOCKED" when the backend
             // gives none.
             if (!bootstrap.Access.CanUseVpn)
@@ -93,32 +96,32 @@ namespace Telvalio.Core.Vpn
         }
 
         /// <summary>Prepara la config e alza il tunnel.</summary>
-        public async System.Threading.Tasks.Task ConnectAsync(
+        public async Task ConnectAsync(
             BootstrapResponse bootstrap,
             RegionSelection selection,
             VpnProtocol protocol,
-            System.Collections.Generic.IReadOnlyDictionary<string, int>? loads,
-            System.Collections.Generic.ISet<string>? available,
-            System.Threading.CancellationToken ct = default)
+            IReadOnlyDictionary<string, int>? loads,
+            ISet<string>? available,
+            CancellationToken ct = default)
         {
             var config = await PrepareConfigAsync(bootstrap, selection, protocol, loads, available, ct).ConfigureAwait(false);
             await _tunnel.ConnectAsync(config, ct).ConfigureAwait(false);
         }
 
-        public System.Threading.Tasks.Task DisconnectAsync(System.Threading.CancellationToken ct = default)
+        public Task DisconnectAsync(CancellationToken ct = default)
             => _tunnel.DisconnectAsync(ct);
 
         /// <summary>
         /// Alza la nuova configurazione abbattendo prima quella in corso. Se il cambio impone un
         /// server diverso dalla cache, la cache viene svuotata prima di pescare la nuova.
         /// </summary>
-        public async System.Threading.Tasks.Task SwitchAsync(
+        public async Task SwitchAsync(
             BootstrapResponse bootstrap,
             RegionSelection newSelection,
             VpnProtocol newProtocol,
-            System.Collections.Generic.IReadOnlyDictionary<string, int>? loads,
-            System.Collections.Generic.ISet<string>? available,
-            System.Threading.CancellationToken ct = default)
+            IReadOnlyDictionary<string, int>? loads,
+            ISet<string>? available,
+            CancellationToken ct = default)
         {
             var target = _resolver.Resolve(newSelection, newProtocol, loads, available);
             // The cache is cleared even when no tunnel is up, so the next connect fetches a fresh
@@ -139,8 +142,8 @@ namespace Telvalio.Core.Vpn
             await ConnectAsync(bootstrap, newSelection, newProtocol, loads, available, ct).ConfigureAwait(false);
         }
 
-        private async System.Threading.Tasks.Task<VpnTunnelConfig> FetchAndCacheAsync(
-            VpnServerOption option, System.Threading.CancellationToken ct)
+        private async Task<VpnTunnelConfig> FetchAndCacheAsync(
+            VpnServerOption option, CancellationToken ct)
         {
             // WireGuard always asks for the standard variant. "china" is requested only for
             // OpenVPN options with OpenVpnChina set.
