@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Text;
-using System.Text.Json;
-using Telvalio.Core.Api;
-using Telvalio.Core.Api.Models;
-using Telvalio.Core.Diagnostics;
 using Telvalio.Core.Vpn;
 
 namespace Telvalio.Core.Diagnostics

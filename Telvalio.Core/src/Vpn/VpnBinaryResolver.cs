@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Telvalio.Core.Vpn;
 
 namespace Telvalio.Core.Vpn
 {
@@ -66,7 +65,7 @@ namespace Telvalio.Core.Vpn
         /// </summary>
         public static IReadOnlyList<string> DefaultSystemDirs()
         {
-            var dirs = new System.Collections.Generic.List<string>();
+            var dirs = new List<string>();
             var programFiles = Environment.GetEnvironmentVariable("ProgramFiles");
             var programFilesX86 = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
             var programW6432 = Environment.GetEnvironmentVariable("ProgramW6432");
@@ -86,7 +85,7 @@ namespace Telvalio.Core.Vpn
             {
                 // PATH folders come after the install folders, so the install folders are tried
                 // first.
-                foreach (var p in path.Split(System.IO.Path.PathSeparator))
+                foreach (var p in path.Split(Path.PathSeparator))
                 {
                     if (!string.IsNullOrWhiteSpace(p))
                         dirs.Add(p.Trim());
@@ -100,7 +99,7 @@ namespace Telvalio.Core.Vpn
             void Add(string? root, params string[] parts)
             {
                 if (string.IsNullOrWhiteSpace(root)) return;
-                dirs.Add(System.IO.Path.Combine(new[] { root }.Concat(parts).ToArray()));
+                dirs.Add(Path.Combine(new[] { root }.Concat(parts).ToArray()));
             }
         }
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace Telvalio.Core.Vpn
 {
     /// <summary>API wire values ↔ client enum (<c>WIREGUARD</c> / <c>OPENVPN</c>).</summary>

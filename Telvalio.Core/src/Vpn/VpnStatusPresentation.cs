@@ -1,5 +1,3 @@
-using Telvalio.Core.Update;
-
 namespace Telvalio.Core.Vpn
 {
     /// <summary>UI + localization keys for VPN status (testable without XAML).</summary>
