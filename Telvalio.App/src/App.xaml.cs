@@ -103,8 +103,8 @@ namespace Telvalio.App
             Translations.LoadCachedIntoProvider();
             Translations.RefreshInBackground();
 
-            string cacheClientDir = Path.Combine(root, "tunnel");
-            Tunnel = new WindowsVpnTunnel(baseDir, cacheClientDir, Logger,
+            string tunnelDir = Path.Combine(root, "tunnel");
+            Tunnel = new WindowsVpnTunnel(baseDir, tunnelDir, Logger,
                 settings.WireGuardExePath, settings.OpenVpnExePath);
 
             // Diagnostica iniziale: mai far cadere l'app per un check sui binari.

@@ -368,10 +368,10 @@ public partial class MainWindow : Window
         {
             Style = (Style)FindResource("FlagChip")
         };
-        var chipText2 = new TextBlock { Text = chipText, Style = (Style)FindResource("FlagChipText") };
+        var chipLabel = new TextBlock { Text = chipText, Style = (Style)FindResource("FlagChipText") };
         // Emoji chips get a fixed font size. Flag chips keep the size from the FlagChipText style.
-        if (chipIsEmoji) chipText2.FontSize = 14;
-        chip.Child = chipText2;
+        if (chipIsEmoji) chipLabel.FontSize = 14;
+        chip.Child = chipLabel;
         Grid.SetColumn(chip, 0);
         grid.Children.Add(chip);
 
