@@ -16,7 +16,7 @@ public static class SettingsLoader
     public static AppSettings Load(string baseDir)
     {
         string apiBaseUrl = "";
-        string userAgent = "Telvalio-Windows/1.0";
+        string userAgent = AppSettings.DefaultUserAgent;
         string? wg = null;
         string? ovpn = null;
         string? updateFeedUrl = null;
