@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
@@ -221,13 +222,13 @@ namespace Telvalio.App
             string code = TranslationsService.CurrentLocale();
             try
             {
-                System.Globalization.CultureInfo ci = System.Globalization.CultureInfo.GetCultureInfo(code);
-                System.Globalization.CultureInfo.CurrentUICulture = ci;
-                System.Globalization.CultureInfo.CurrentCulture = ci;
-                System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = ci;
-                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = ci;
+                CultureInfo ci = CultureInfo.GetCultureInfo(code);
+                CultureInfo.CurrentUICulture = ci;
+                CultureInfo.CurrentCulture = ci;
+                CultureInfo.DefaultThreadCurrentUICulture = ci;
+                CultureInfo.DefaultThreadCurrentCulture = ci;
             }
-            catch (System.Globalization.CultureNotFoundException)
+            catch (CultureNotFoundException)
             {
                 // lingua non disponibile a livello di sistema: resta la cultura corrente
             }

@@ -4,12 +4,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using Telvalio.App.Localization;
 using Telvalio.App.Platform;
 using Telvalio.App.ViewModels;
 using Telvalio.Core.Api;
-using Telvalio.Core.Api.Models;
 using Telvalio.Core.Config;
 using Telvalio.Core.Vpn;
 using Brush = System.Windows.Media.Brush;
@@ -98,7 +96,7 @@ public partial class MainWindow : Window
     {
         VpnStatusColor.Success => (Brush)FindResource("AccentGreenBrush"),
         VpnStatusColor.Danger  => (Brush)FindResource("DangerBrush"),
-        _                    => (Brush)FindResource("MutedBrush")
+        _                      => (Brush)FindResource("MutedBrush")
     };
 
     private async void OnLoaded(object sender, RoutedEventArgs e)

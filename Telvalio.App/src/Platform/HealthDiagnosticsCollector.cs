@@ -2,9 +2,7 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using Telvalio.App.ViewModels;
-using Telvalio.Core.Config;
 using Telvalio.Core.Diagnostics;
-using Telvalio.Core.Vpn;
 
 namespace Telvalio.App.Platform;
 

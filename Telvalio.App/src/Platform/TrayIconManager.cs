@@ -30,7 +30,7 @@ public sealed class TrayIconManager : IDisposable
         // Menu clicks and double-click on the icon both raise OpenRequested.
         _openItem = new ToolStripMenuItem(_loc.Get("tray_open"), null, (_, _) => OpenRequested?.Invoke());
         // Voce predefinita evidenziata in grassetto
-        _openItem.Font = new Font(SystemFonts.MenuFont!, System.Drawing.FontStyle.Bold);
+        _openItem.Font = new Font(SystemFonts.MenuFont!, FontStyle.Bold);
 
         // Placeholder until the first UpdateStatus; disabled so it reads as a label, not an
         // action.
@@ -141,7 +141,7 @@ public sealed class TrayIconManager : IDisposable
 
         try
         {
-            var icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
+            var icon = Icon.ExtractAssociatedIcon(exePath);
             if (icon is not null) return icon;
         }
         catch
