@@ -177,7 +177,7 @@ namespace Telvalio.App
         };
 
         /// <summary>
-        /// Warn uses an inline amber brush because App.xaml defines no resource for it. Every other
+        /// Warning uses an inline amber brush because App.xaml defines no resource for it. Every other
         /// severity uses an application resource.
         /// </summary>
         private Brush BadgeBrushFor(DiagnosticSeverity s) => s switch
