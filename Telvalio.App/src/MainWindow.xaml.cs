@@ -575,8 +575,7 @@ public partial class MainWindow : Window
                 await _vm.ConnectAsync();
                 // Treat anything other than an unambiguous "Connected"
                 // outcome as a failure.
-                _connectionFailed = !_vm.IsConnected
-                    || _vm.TunnelStatus != VpnTunnelStatus.Connected;
+                _connectionFailed = !_vm.IsConnected;
             }
         });
     }
